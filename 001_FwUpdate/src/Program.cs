@@ -19,7 +19,7 @@ namespace FwUpdate
             setTBTHi();
             // Gives the controller a second to power up before the update tool looks for it.
             System.Threading.Thread.Sleep(1000);
-            System.Diagnostics.Process.Start("FwUpdateTool.exe");
+            System.Diagnostics.Process.Start("FWUpdateTool.exe");
         }
 
         static void setTBTHi()

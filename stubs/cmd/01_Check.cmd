@@ -1,0 +1,5 @@
+#!/bin/sh
+# Stand-in for the firmware update package's 01_Check.cmd, which these machines lack. It adds its
+# name to the file that STUB_SCRIPT_LOG names, and exits with STUB_CHECK_EXIT (0 when not set).
+[ -n "$STUB_SCRIPT_LOG" ] && echo "01_Check.cmd" >> "$STUB_SCRIPT_LOG"
+exit "${STUB_CHECK_EXIT:-0}"
