@@ -145,6 +145,14 @@ static void complete(OVERLAPPED *ov, uintptr_t status, size_t transferred)
     signal_event(ov->hEvent);
 }
 
+/* Ends the read waiting on this handle, if there is one, with this status. */
+static void end_pending(struct handle *h, uintptr_t status)
+{
+    if (h->pending)
+        complete(h->pending, status, 0);
+    h->pending = NULL;
+}
+
 static uint32_t le32(const unsigned char *p)
 {
     return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24;
@@ -224,13 +232,8 @@ static struct handle *get_device(intptr_t h)
 static void switch_mode(int mode)
 {
     for (int i = 0; i < MAX_HANDLES; i++)
-    {
-        if (handles[i].type == H_DEVICE && handles[i].pending)
-        {
-            complete(handles[i].pending, STATUS_DEVICE_NOT_CONNECTED, 0);
-            handles[i].pending = NULL;
-        }
-    }
+        if (handles[i].type == H_DEVICE)
+            end_pending(&handles[i], STATUS_DEVICE_NOT_CONNECTED);
     dev.mode = mode;
     dev.generation++;
     dev.has_reply = 0;
@@ -590,11 +593,8 @@ BOOL CancelIo(intptr_t h)
 {
     pthread_mutex_lock(&lock);
     struct handle *d = get_handle(h, H_DEVICE);
-    if (d && d->pending)
-    {
-        complete(d->pending, STATUS_CANCELLED, 0);
-        d->pending = NULL;
-    }
+    if (d)
+        end_pending(d, STATUS_CANCELLED);
     pthread_mutex_unlock(&lock);
     if (!d)
         errno = ERROR_INVALID_HANDLE;
@@ -607,8 +607,7 @@ BOOL CloseHandle(intptr_t h)
     struct handle *any = get_handle(h, H_FREE);
     if (any)
     {
-        if (any->pending)
-            complete(any->pending, STATUS_CANCELLED, 0);
+        end_pending(any, STATUS_CANCELLED);
         any->type = H_FREE;
     }
     pthread_mutex_unlock(&lock);
