@@ -11,15 +11,17 @@ using Xunit;
 public class FWUpdateToolTests
 {
     [Theory]
-    [InlineData("nxp", 1)]
-    [InlineData("nordic", 2)]
-    public void SilentRunFlashesTheImageFromFW(string device, int sectionMCU)
+    [InlineData("nxp", 1, 1300)]
+    [InlineData("nordic", 2, 1300)]
+    [InlineData("nxp", 1, 100000)]    // an image that fills the buffer: the last block ends at its end
+    [InlineData("nordic", 2, 100000)]
+    public void SilentRunFlashesTheImageFromFW(string device, int sectionMCU, int imageLength)
     {
         using (Sandbox box = new Sandbox())
         {
             box.WriteIni(sectionMCU);
             box.WriteDevice(device);
-            byte[] image = box.WriteImage(1300);
+            byte[] image = box.WriteImage(imageLength);
             Assert.Equal(0, box.RunTool("-s"));
             Assert.Equal(image, box.Flashed());
         }
@@ -28,8 +30,11 @@ public class FWUpdateToolTests
     [Theory]
     [InlineData(null, 1, 1300, 3)]     // no device
     [InlineData("nordic", 1, 1300, 2)] // the NXP sequence waits for a bootloader that never comes
-    [InlineData("nxp", 1, 0, 5)]       // an empty FW folder: nothing to program
+    [InlineData("nxp", 1, 0, 2)]       // an empty FW folder fails the file check, before the bootloader
+    [InlineData("nxp", 1, -1, 2)]      // no FW folder: the embedded image, none here, fails it too
     [InlineData("nordic", 2, 0, 2)]    // an empty FW folder fails the file check
+    [InlineData("nordic\nrefuse=0xAA", 2, 1300, 5)] // the device refuses every frame
+    [InlineData("nordic\nrefuse=0xAC", 2, 1300, 2)] // the device refuses the image at the end
     public void SilentRunReportsWhereItFailed(string device, int sectionMCU, int imageLength, int expected)
     {
         using (Sandbox box = new Sandbox())
@@ -39,6 +44,8 @@ public class FWUpdateToolTests
                 box.WriteDevice(device);
             if (imageLength > 0)
                 box.WriteImage(imageLength);
+            if (imageLength < 0)
+                Directory.Delete(box.PathOf("FW"));
             Assert.Equal(expected, box.RunTool("-s"));
             Assert.Null(box.Flashed());
         }
@@ -91,14 +98,16 @@ public class FWUpdateToolTests
     }
 
     [Theory]
-    [InlineData("nxp", "Completed")]
-    [InlineData(null, "Failed")]
-    public void StartButtonUpdatesAndShowsTheResult(string device, string expected)
+    [InlineData("nxp", 1300, "Completed")]
+    [InlineData(null, 1300, "Failed")]
+    [InlineData("nxp", 0, "Failed")]   // an empty FW folder fails the file check, before the bootloader
+    public void StartButtonUpdatesAndShowsTheResult(string device, int imageLength, string expected)
     {
         using (Sandbox box = new Sandbox())
         {
             box.WriteIni(1);
-            box.WriteImage(1300);
+            if (imageLength > 0)
+                box.WriteImage(imageLength);
             if (device != null)
                 box.WriteDevice(device);
             FieldInfo workingPath = typeof(MainForm).Assembly.GetType("WT32L064_App.Program").GetField("WorkingPath");
@@ -117,12 +126,15 @@ public class FWUpdateToolTests
 
                 for (int i = 0; i < 100 && ui.Read(form, () => result.Text) == "result"; i++)
                     Thread.Sleep(100);
-                if (device != null)
+                if (expected == "Completed")
                     Assert.Equal("Updating", ui.Read(form, () => result.Text));
                 for (int i = 0; i < 600 && !ui.Read(form, () => start.Enabled); i++)
                     Thread.Sleep(100);
                 Assert.Equal(expected, ui.Read(form, () => result.Text));
                 Assert.True(ui.Read(form, () => start.Enabled));
+                // The device is back in, or never left, its application mode.
+                if (device != null)
+                    Assert.NotNull(MainForm.CheckMCU());
 
                 form.Invoke(new Action(form.Close));
                 Assert.True(ui.Ended(10000));

@@ -11,6 +11,7 @@
  *     pid=0x5000
  *     bootloader_vid=0x2001     NXP's bootloader ids
  *     bootloader_pid=0x5001
+ *     refuse=0xAC               a Nordic command (report byte 2) the device refuses, if any
  * The image the device flashes is written beside it, to the same name with ".flashed" added.
  * STUB_MESSAGE_LOG names a file to which PostMessage appends "<message> <lParam>" lines.
  */
@@ -80,6 +81,7 @@ static struct
     char path[4096];
     int kind;
     uint16_t vid[2], pid[2];
+    unsigned char refuse; /* Nordic's refused command, 0 for none */
     int mode;            /* the interface present now */
     unsigned generation; /* goes up each time the device re-enumerates */
     unsigned char *flash;
@@ -202,6 +204,8 @@ static void load_device(void)
             dev.vid[IFACE_BOOTLOADER] = number;
         else if (!strcasecmp(key, "bootloader_pid"))
             dev.pid[IFACE_BOOTLOADER] = number;
+        else if (!strcasecmp(key, "refuse"))
+            dev.refuse = (unsigned char)number;
     }
     fclose(f);
 }
@@ -341,7 +345,9 @@ static void device_command(const unsigned char *r, size_t n)
     }
     else
     {
-        if (r[1] == 0xA1)
+        if (r[1] == 0x40 && dev.refuse && r[2] == dev.refuse)
+            acknowledge(r, 0);
+        else if (r[1] == 0xA1)
             set_reply(r, 0x00, 0x00);
         else if (r[1] == 0x40 && r[2] == 0xAB)
         {

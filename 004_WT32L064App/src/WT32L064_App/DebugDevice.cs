@@ -118,7 +118,6 @@ namespace WT32L064_App
                     ref Required,
                     ref devData))
                 {
-                    Win32.SetupDiDestroyDeviceInfoList(DeviceInfoSet);
                     continue;
                 }
 
@@ -184,6 +183,8 @@ namespace WT32L064_App
                     handle.Dispose();
                     continue;
                 }
+                // The capabilities are copied out, so the preparsed data is no longer needed.
+                Win32.HidD_FreePreparsedData(PreparsedData);
 
                 // Check Usage/Usage Page from device capabilities
                 // No need to use GetProductString when InputReportBytelength/UsageID/UsagePage matchs
@@ -197,10 +198,17 @@ namespace WT32L064_App
                     hidCaps = Capabilities;
                     bDeviceFound = true;
                 }
+                else
+                {
+                    handle.Dispose();
+                }
 
                 if (bDeviceFound)
                     break;
             }
+
+            // The device information set is released once, after the enumeration ends.
+            Win32.SetupDiDestroyDeviceInfoList(DeviceInfoSet);
 
             if (bDeviceFound)
             {
@@ -267,7 +275,7 @@ namespace WT32L064_App
             if (hidHandle.IsInvalid || hidHandle.IsClosed)
                 OpenHidDevice();
             
-            if (hidHandle.IsInvalid)
+            if (hidHandle.IsInvalid || hidHandle.IsClosed)
             {
                 LogMessage("Open device failed");
                 return false; // failed

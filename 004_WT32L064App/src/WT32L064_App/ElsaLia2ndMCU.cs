@@ -213,6 +213,8 @@ namespace WT32L064_App
             bool result = false;
             short hidver = 0;
 
+            // A device opened by an earlier call is closed before it is looked for again.
+            appHandle.Dispose();
             appHandle = new SafeFileHandle(IntPtr.Zero, true);
             appCaps = new HIDP_CAPS();
 
@@ -417,8 +419,11 @@ namespace WT32L064_App
                 // Payload data
                 int offset = i * 2048;
                 // The payload is always 2048 bytes. Any bytes past fileDataLength in the last
-                // package are the zeros left in the cleared buffer.
-                Array.Copy(fileData, offset, feature, 8, 2048);
+                // package are zeros: those left in the cleared buffer, and past its end those
+                // cleared here.
+                int count = Math.Min(2048, fileData.Length - offset);
+                Array.Copy(fileData, offset, feature, 8, count);
+                Array.Clear(feature, 8 + count, 2048 - count);
 
                 result = Win32.HidD_SetFeature(hidHandle, feature, 2056);
                 Thread.Sleep(25);

@@ -220,10 +220,13 @@ namespace WT32L064_App
                     string line = sr.ReadToEnd();
                     line = line.Trim();
 
-                    // On a parse failure TryParse sets defTimes to 0, so a corrupt file yields 0
-                    // rather than the caller's default.
-                    if (int.TryParse(line, out defTimes))
+                    // The stored count replaces the caller's default only when it parses, so a
+                    // corrupt file yields the default.
+                    if (int.TryParse(line, out int times))
+                    {
+                        defTimes = times;
                         Console.WriteLine("load usb times ok");
+                    }
                     else
                         Log.TimestampWriteLine("Load USB ext times failed from " + path);
                 }

@@ -114,16 +114,17 @@ namespace WT32L064_App
                 {
                     nxp = MainForm.CheckMCU();
                     if (nxp == null) return 3;
-                    // Holds the code returned if the open/erase loop gives up. It stays 2 when the
-                    // device never reopens and becomes 4 once an erase has failed after a
-                    // successful open.
+                    // Holds the code returned if the file check fails or the open/erase loop gives
+                    // up. It stays 2 when the device never reopens and becomes 4 once an erase has
+                    // failed after a successful open.
                     int base100 = 2;
                     bool result = false;
 
                     nxp.ReadFWFile();
                     Program.AwccProgress.SetTarget(13, 50);
-                    nxp.CheckFWFile();
+                    result = nxp.CheckFWFile();
                     Program.AwccProgress.SetTarget(25, 50);
+                    if (!result) return base100;
 
                     int timeOut = 30000;
                     // Each step runs under a 30 s ceiling, so a hung HID call ends the sequence
@@ -250,8 +251,9 @@ namespace WT32L064_App
 
         /// <summary>
         /// Runs on a worker task started by btnStart_Click, so the sleeps block only that thread.
-        /// The results of ReadFWFile, CheckFWFile and EnterBootloader are not checked; only the
-        /// open/erase loop and the later steps decide the returned value.
+        /// A firmware file that fails CheckFWFile ends the run before the bootloader is entered.
+        /// The results of ReadFWFile and EnterBootloader are not checked; the open/erase loop and
+        /// the later steps decide the returned value.
         /// </summary>
         public bool SequenceForUI()
         {
@@ -267,7 +269,7 @@ namespace WT32L064_App
             nxp.ReadFWFile();
             Program.AwccProgress.SetTarget(13, 50);
             Program.AwccProgress.Wait(200);
-            nxp.CheckFWFile();
+            if (!nxp.CheckFWFile()) return false;
             Program.AwccProgress.SetTarget(25, 50);
             Program.AwccProgress.Wait(200);
             nxp.EnterBootloader();
@@ -345,7 +347,7 @@ namespace WT32L064_App
             Program.AwccProgress.SetTarget(25, 50);
             Program.AwccProgress.Wait(200);
 
-            nxp.CheckFWFile();
+            if (!nxp.CheckFWFile()) return false;
             Program.AwccProgress.SetTarget(38, 100);
             Program.AwccProgress.Wait(200);
 
@@ -390,9 +392,9 @@ namespace WT32L064_App
             string filePath = "INI\\Default.ini";
             string fullPath = Path.GetFullPath(filePath);
             string sMCUvalue = MainForm.ReadValueFromIniFile("CIM", "sectionMCU", "1", fullPath);
-            // An unparsable sectionMCU throws here on the UI thread, because this path has no
-            // catch.
-            ushort mcuType = ushort.Parse(sMCUvalue);
+            // An unparsable sectionMCU leaves mcuType at 0, which, like any value other than 1 or
+            // 2, shows Failed and gives Start back.
+            ushort.TryParse(sMCUvalue, out ushort mcuType);
             StepCount = 0;
             pgbStatus.Value = StepCount;
             lblStatus.Text = "";
@@ -441,6 +443,12 @@ namespace WT32L064_App
                     }));
                 });
             }
+            else
+            {
+                lblResult.ForeColor = Color.Red;
+                lblResult.Text = "Failed";
+                btnStart.Enabled = true;
+            }
         }
 
 
@@ -454,7 +462,7 @@ namespace WT32L064_App
         public static string ReadValueFromIniFile(string section, string key, string def, string filePath)
         {
             const int MAX_ENTRY = 4096;  // Enough for [appSettings] section ???
-            byte[] buffer = new byte[1024];    // Or whatever you like
+            byte[] buffer = new byte[MAX_ENTRY];    // Or whatever you like
             var l = GetPrivateProfileString(section, key, def, buffer, MAX_ENTRY, filePath);
             var value = System.Text.Encoding.UTF8.GetString(buffer, 0, l);
             return value;

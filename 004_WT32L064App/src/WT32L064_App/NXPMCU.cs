@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -203,16 +204,16 @@ namespace WT32L064_App
             Array.Clear(fileData, 0, (int)FILE_LENGTH);
             var names = Program.GetEmbeddedResourceNames();
             var length = Program.GetEmbeddedResource(RESOURCE_NAME, ref fileData);
-            // GetFiles throws DirectoryNotFoundException when the FW folder is missing, even if
-            // the embedded image has already been loaded.
-            var fileNames = Directory.GetFiles(Program.WorkingPath + "FW\\", "*.bin");
+            // A missing FW folder counts as an empty one, so the embedded image is used.
+            string fwFolder = Program.WorkingPath + "FW\\";
+            var fileNames = Directory.Exists(fwFolder) ? Directory.GetFiles(fwFolder, "*.bin") : new string[0];
             // A .bin file in the FW folder takes priority over the embedded image. Only the first
             // name Directory.GetFiles returns is used, and that order is not guaranteed.
             if (fileNames.Length == 0)
             {
                 LogMessage(String.Format("Embedded file {0} bytes read", length));
-                // Along this path fileDataCRC keeps its earlier value, 0 on a fresh object, so
-                // CheckFWFile fails for the embedded image.
+                // The CRC covers the embedded image as read, as it does a file's below.
+                fileDataCRC = CRC32.Compute(fileData.Take(length).ToArray());
                 this.fileDataLength = length;
                 return length;
             }
@@ -222,8 +223,8 @@ namespace WT32L064_App
                 length = 0;
                 int sizeToRead = fileData.Length;
                 // Only the first FILE_LENGTH bytes of a larger file are kept, with no error. The
-                // CRC below is still computed over the whole file.
-                using (FileStream fs = new FileStream(fileName, FileMode.Open))
+                // CRC below is computed over those bytes.
+                using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                 {
                     while (sizeToRead > 0)
                     {
@@ -238,9 +239,9 @@ namespace WT32L064_App
                     }
                 }
                 var crc32 = new CRC32();
-                byte[] data = File.ReadAllBytes(fileName);
-                // The CRC covers every byte of the file, and EnterBootloader sends it to the
-                // device together with the truncated length.
+                byte[] data = fileData.Take(length).ToArray();
+                // The CRC covers the bytes kept, and EnterBootloader sends it to the device
+                // together with their length.
                 fileDataCRC = CRC32.Compute(data);
                 LogMessage(String.Format("File {0} {1} bytes read, CRC:{2}", fileName, length, fileDataCRC.ToString("X")));
                 this.fileDataLength = length;
@@ -499,11 +500,9 @@ namespace WT32L064_App
                 }
 
                 // Every block copies a full 512 bytes, so the last, partial block carries the
-                // stale bytes that follow the image. The block at index len must also fit inside
-                // fileData, which means fileDataLength / 512 * 512 + 512 may not exceed
-                // FILE_LENGTH (100000). Otherwise Array.Copy throws and the exception is caught
-                // below.
-                Array.Copy(fileData, i * 512, outputReport, 5, 512);
+                // stale bytes that follow the image. Near the end of fileData the last block
+                // copies only what is left of it, which still covers the remainder's size.
+                Array.Copy(fileData, i * 512, outputReport, 5, Math.Min(512, fileData.Length - i * 512));
 
                 try
                 {
@@ -827,9 +826,8 @@ namespace WT32L064_App
         public static string ReadValueFromIniFile(string section, string key, string def, string filePath)
         {
             Byte[] temp = new Byte[1024];
-            // The buffer holds 1024 bytes but its size is given as 4096, so a value longer than
-            // 1024 bytes can overrun temp.
-            int length = GetPrivateProfileString(section, key, def, temp, 4096, filePath);
+            // The size given is the buffer's, so a value longer than 1024 bytes is cut short.
+            int length = GetPrivateProfileString(section, key, def, temp, temp.Length, filePath);
             string value = System.Text.Encoding.UTF8.GetString(temp, 0, length);
             return value;
         }

@@ -2,6 +2,7 @@ using RawInputLibrary;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.IO;
@@ -163,7 +164,7 @@ namespace WT32L064_App
             cmd[3] = 0x00;
 
             retFlag = RawInputLibrary.Win32.Hid_WriteOutput(appHandle, cmd, 65, 1000);
-            Task.Delay(20);
+            Thread.Sleep(20);
             if (!retFlag) return retFlag;
 
             byte[] rsp = new byte[65];
@@ -174,7 +175,7 @@ namespace WT32L064_App
             rsp[4] = 0x00;
 
             retFlag = RawInputLibrary.Win32.Hid_ReadInput(appHandle, ref rsp, 65, 1000);
-            Task.Delay(20);
+            Thread.Sleep(20);
             if (!retFlag) return retFlag;
             LogMessage(string.Format("Device status:{0}, error:{1}", rsp[5], rsp[6]));
             // A report is accepted only when its error byte is zero. Byte 5 carries the device
@@ -202,11 +203,11 @@ namespace WT32L064_App
             string[] filePaths = { };
             if (Directory.Exists(fwFolder))
                 filePaths = Directory.GetFiles(fwFolder, "*.bin");
-            // On the embedded path fileDataCRC is not computed. It keeps its previous value, which
-            // is 0 on a new object, so CheckFWFile reports failure for it.
+            // On the embedded path the CRC covers the embedded image as read.
             if (filePaths.Length == 0)
             {
                 LogMessage(string.Format("Embedded file {0} bytes read", readLen));
+                fileDataCRC = CRC32.Compute(fileData.Take(readLen).ToArray());
                 fileDataLength = readLen;
                 return readLen;
             }
@@ -215,7 +216,7 @@ namespace WT32L064_App
 
             readLen = 0;
             int left = fileData.Length;
-            using (var fs = new FileStream(fullPath, FileMode.Open))
+            using (var fs = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
             {
                 // Stream.Read may return fewer bytes than asked, so the loop reads until the
                 // buffer is full or end of file is reached.
@@ -234,8 +235,8 @@ namespace WT32L064_App
             // calculate fileData CRC
             CRC32 crc32 = new CRC32();
 
-            // Read the file contents as a byte array
-            byte[] bytes = File.ReadAllBytes(fullPath);
+            // The bytes read, which are the ones Programming sends
+            byte[] bytes = fileData.Take(readLen).ToArray();
 
             // Get the CRC32 checksum
             fileDataCRC = CRC32.Compute(bytes);
@@ -265,14 +266,16 @@ namespace WT32L064_App
         }
 
         /// <summary>
-        /// Also sends the erase command, whose result is ignored. The file is accepted only when
-        /// its length is positive and its CRC is nonzero.
+        /// The file is accepted only when its length is positive and its CRC is nonzero. For an
+        /// accepted file it also sends the erase command, whose result is ignored.
         /// </summary>
         public bool CheckFWFile()
         {
-            EraseFlash();
+            bool accepted = fileDataLength > 0 && fileDataCRC != 0;
+            if (accepted)
+                EraseFlash();
             LogMessage(string.Format("File data crc32: 0x{0:X04}", fileDataCRC));
-            return fileDataLength > 0 && fileDataCRC != 0;
+            return accepted;
         }
 
         public bool EnterBootloader()
@@ -305,7 +308,7 @@ namespace WT32L064_App
                 cmd[6] = 0x00;
 
                 result = RawInputLibrary.Win32.Hid_WriteOutput(appHandle, cmd, 65, 1000);
-                Task.Delay(20);
+                Thread.Sleep(20);
 
                 byte[] rsp = new byte[65];
                 rsp[0] = 0x00;
@@ -315,12 +318,12 @@ namespace WT32L064_App
                 rsp[4] = 0x00;
 
                 result = RawInputLibrary.Win32.Hid_ReadInput(appHandle, ref rsp, 65, 1000);
-                Task.Delay(20);
+                Thread.Sleep(20);
                 // The reply counts as an acknowledgement when either byte 5 is 0xEC or byte 6 is
                 // 0xAC.
                 if (rsp[5] != 0xEC && rsp[6] != 0xAC) result = false;
 
-                return true;
+                return result;
             }, delay, "EnterBootloader");
 
             return result;
@@ -378,7 +381,7 @@ namespace WT32L064_App
             cmd[6] = 0x00;
 
             result = RawInputLibrary.Win32.Hid_WriteOutput(appHandle, cmd, 65, 1000);
-            Task.Delay(20);
+            Thread.Sleep(20);
             if (!result) return result;
 
             byte[] rsp = new byte[65];
@@ -389,7 +392,7 @@ namespace WT32L064_App
             rsp[4] = 0x00;
 
             result = RawInputLibrary.Win32.Hid_ReadInput(appHandle, ref rsp, 65, 1000);
-            Task.Delay(20);
+            Thread.Sleep(20);
             if (rsp[5] != 0xEC && rsp[6] != 0xAC) result = false;
 
             return result;
@@ -458,7 +461,11 @@ namespace WT32L064_App
                 }
                 else
                 {
-                    Array.Copy(fileData, (loop - 1) * size, set_report, 8, size);
+                    // The frame past the end of a full buffer carries zeros, as one past a
+                    // shorter image does.
+                    int count = Math.Min(size, fileData.Length - (loop - 1) * size);
+                    Array.Copy(fileData, (loop - 1) * size, set_report, 8, count);
+                    Array.Clear(set_report, 8 + count, size - count);
                 }
 
                 ret = RawInputLibrary.Win32.Hid_WriteOutput(appHandle, set_report, 65, 350);
@@ -479,8 +486,8 @@ namespace WT32L064_App
                 ret = RawInputLibrary.Win32.Hid_ReadInput(appHandle, ref get_report, 65, 350);
                 if (!ret || (get_report[5] != 0xEC && get_report[6] != 0xAC))
                 {
-                    // Resends the same frame up to 5 times. The retry stops on a matching
-                    // acknowledgement or on any successful read.
+                    // Resends the same frame up to 5 times. The retry stops on an acknowledgement;
+                    // a frame still refused after the last one fails programming.
                     for (int i = 0; i < 5; i++)
                     {
                         LogMessage("WARNING: set feature failed, retry");
@@ -497,7 +504,8 @@ namespace WT32L064_App
                         get_report[3] = 0x03;
                         get_report[4] = 0x00;
 
-                        ret = RawInputLibrary.Win32.Hid_ReadInput(appHandle, ref get_report, 65, 350);
+                        ret = RawInputLibrary.Win32.Hid_ReadInput(appHandle, ref get_report, 65, 350)
+                              && (get_report[5] == 0xEC || get_report[6] == 0xAC);
                         if (get_report[5] == 0xEC && get_report[6] == 0xAC)
                         {
                             break;
@@ -559,7 +567,7 @@ namespace WT32L064_App
         public static string ReadValueFromIniFile(string section, string key, string def, string filePath)
         {
             const int MAX_ENTRY = 4096;  // Enough for [appSettings] section ???
-            byte[] buffer = new byte[1024];
+            byte[] buffer = new byte[MAX_ENTRY];
             var l = GetPrivateProfileString(section, key, def, buffer, MAX_ENTRY, filePath);
             var value = System.Text.Encoding.UTF8.GetString(buffer, 0, l);
             return value;

@@ -142,15 +142,15 @@ namespace WT32L064_App
         /// </summary>
         public void Reset(int initValue = 0)
         {
-            progressValue = initValue;
-            targetValue = initValue;
-            // The task is cancelled and given up to 200 ms to stop. progressValue is reset first,
-            // so a running task can still raise it once more.
+            // The task is cancelled and given up to 200 ms to stop before progressValue is reset,
+            // so a running task cannot raise it again.
             if (increasingTask != null && !cts.IsCancellationRequested)
             {
                 cts.Cancel();
                 increasingTask.Wait(200);
             }
+            progressValue = initValue;
+            targetValue = initValue;
             cts = new System.Threading.CancellationTokenSource();
         }
 
@@ -187,17 +187,17 @@ namespace WT32L064_App
         public void SetTarget(int target, int interval = 50)
         {
             // A rise still in progress is sped up to 1 ms steps and given up to 200 ms before a
-            // new one starts. A task still running after that shares progressValue with the new
-            // one.
+            // new one starts. A task still running after that is cancelled.
             if (IsIncreasing)
             {
                 //如果还在呈上升状态，直接强制写入值
                 increaseInterval = 1;
                 increasingTask.Wait(200);
             }
-            // This replaces the token without cancelling the old one, so an older task ignores the
-            // new source.
+            // The old source is cancelled, and each task watches the token it was started with.
+            cts.Cancel();
             cts = new System.Threading.CancellationTokenSource();
+            System.Threading.CancellationToken token = cts.Token;
 
             // The target is clamped to 0..MAX_INTERVAL (100), and the step delay to at most 100
             // ms.
@@ -207,7 +207,7 @@ namespace WT32L064_App
             increasingTask = new Task(
                 () =>
                 {
-                    while (progressValue < targetValue && !cts.IsCancellationRequested)
+                    while (progressValue < targetValue && !token.IsCancellationRequested)
                     {
                         progressValue++;
                         // The event fires asynchronously on the thread pool, so handlers can get
@@ -217,7 +217,7 @@ namespace WT32L064_App
                         System.Threading.Thread.Sleep(increaseInterval);
                     }
                 },
-                cts.Token,
+                token,
                 TaskCreationOptions.LongRunning);
             increasingTask.Start();
         }
