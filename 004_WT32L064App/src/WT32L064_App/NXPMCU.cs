@@ -159,6 +159,8 @@ namespace WT32L064_App
             Boolean returnValue = false;
             short HidVer = 0;
 
+            // A device opened by an earlier call is closed before it is looked for again.
+            appHandle.Dispose();
             appHandle = new SafeFileHandle(IntPtr.Zero, true);
             appCaps = new HIDP_CAPS();
 
@@ -629,7 +631,9 @@ namespace WT32L064_App
             var returnValue = false;
 
             int timeout = 3000;
-            returnValue = ExecuteWithTimeout(() =>
+            // The result is what ExecuteWithTimeout gives, so a late write to returnValue from a
+            // task that timed out cannot change it.
+            return ExecuteWithTimeout(() =>
             {
 
                 // This runs inside the timed task, so after 3000 ms the caller can return false
@@ -680,8 +684,6 @@ namespace WT32L064_App
                 // before this call.
                 return APResetAndGetBLDState();
             }, timeout, "EnterBootloader");
-
-            return returnValue;
         }
 
         /// <summary>
@@ -704,7 +706,7 @@ namespace WT32L064_App
         {
             Boolean returnValue = false;
             int timeout = 5000;
-            returnValue = ExecuteWithTimeout(() =>
+            return ExecuteWithTimeout(() =>
             {
                 Byte[] outputReport;
                 outputReport = new Byte[517];
@@ -713,8 +715,8 @@ namespace WT32L064_App
                 outputReport[2] = 0x01;     //Sub command
                 outputReport[3] = 0x00;     //Address H
                 outputReport[4] = 0x00;     //Address L
-                // This assigns the outer returnValue from the background task, so it can race with
-                // the assignment made by ExecuteWithTimeout.
+                // This assigns the outer returnValue from the background task. The method returns
+                // what ExecuteWithTimeout gives, so a write after a timeout changes nothing.
                 returnValue = Win32.Hid_WriteOutput(this.hidHandle, outputReport, 517, 2000);
                 Thread.Sleep(20);
                 if (!returnValue)
@@ -736,14 +738,13 @@ namespace WT32L064_App
 
                 return returnValue;
             }, timeout, "CheckCRC");
-            return returnValue;
         }
 
         public Boolean CheckBuffer()
         {
             Boolean returnValue = false;
             int timeout = 5000;
-            returnValue = ExecuteWithTimeout(() =>
+            return ExecuteWithTimeout(() =>
             {
                 Byte[] outputReport;
                 outputReport = new Byte[517];
@@ -775,7 +776,6 @@ namespace WT32L064_App
 
                 return returnValue;
             }, timeout, "CheckBuffer");
-            return returnValue;
         }
 
         /// <summary>

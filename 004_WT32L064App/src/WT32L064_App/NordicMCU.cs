@@ -149,6 +149,8 @@ namespace WT32L064_App
             bool retFlag = false;
             short outputReportLength = 0;
 
+            // A device opened by an earlier call is closed before it is looked for again.
+            appHandle.Dispose();
             appHandle = new SafeFileHandle(IntPtr.Zero, true);
             appCaps = new RawInputLibrary.HIDP_CAPS();
 
@@ -283,7 +285,9 @@ namespace WT32L064_App
             bool result = false;
             int delay = 5000;
 
-            result = ExecuteWithTimeout(() =>
+            // The result is what ExecuteWithTimeout gives, so a late write to result from a task
+            // that timed out cannot change it.
+            return ExecuteWithTimeout(() =>
             {
                 // Requires the handle opened by OpenAppDevice. CheckMCU opens it before any
                 // sequence step runs.
@@ -325,8 +329,6 @@ namespace WT32L064_App
 
                 return result;
             }, delay, "EnterBootloader");
-
-            return result;
         }
 
 
