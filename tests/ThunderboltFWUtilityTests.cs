@@ -69,6 +69,7 @@ public class ThunderboltFWUtilityTests
     [InlineData("2", "0", new[] { "Yes", "OK" }, new[] { "Caution", "Finish" }, true)] // Yes updates all the same
     [InlineData("7", "0", new[] { "OK" }, new[] { "Error" }, false)]               // any other check result: error
     [InlineData("0", "1", new[] { "OK" }, new[] { "Error" }, true)]                // the update failed
+    [InlineData("0", "3", new[] { "OK" }, new[] { "Error" }, true)]                // any other update result: failed too
     public void CheckAndUpdateResultsLeadTheirWay(string checkExit, string updateExit, string[] answers, string[] captions, bool updated)
     {
         string[] scripts;

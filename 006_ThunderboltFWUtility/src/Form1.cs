@@ -164,8 +164,8 @@ namespace ThunderboltFWUtility
                 Cursor.Current = Cursors.AppStarting;
                 this.UpdateProgress.Value = 90;
 
-                // Update exit codes: 0 is success and 1 is failure, and both show a message and
-                // then close the form.
+                // Update exit codes: 0 is success and any other is failure, and both show a
+                // message and then close the form.
                 switch (returnvalue)
                 {
                     case 0:
@@ -188,6 +188,7 @@ namespace ThunderboltFWUtility
                         }
                         break;
                     case 1:
+                    default:
                         _isFlash = false;
                         this.Cancel_BTN.Enabled = true;
                         string msg6 = "The firmware is not updated successfully.\r\n"+
@@ -216,12 +217,12 @@ namespace ThunderboltFWUtility
 
 
         /// <summary>
-        /// Runs a script through cmd.exe with no window and returns its exit code. The name is
-        /// relative, so the script is looked up from the current directory or PATH.
+        /// Runs a script through cmd.exe with no window and returns its exit code. It runs in the
+        /// program's own folder, where cmd.exe looks for the relative name before the PATH.
         /// </summary>
         private int ExecuteCommand(string command)
         { 
-            System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c " + command) { CreateNoWindow = true, UseShellExecute = false });
+            System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c " + command) { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
             process.WaitForExit();
             int exitcode = process.ExitCode;
             // ExitCode is read before Close because Close releases the process handle, after which
