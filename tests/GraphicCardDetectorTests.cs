@@ -35,6 +35,9 @@ public class GraphicCardDetectorTests
         yield return new object[] { Adapter("Intel Corporation", "27.20.100.9749", false), 21 };
         yield return new object[] { Adapter("Intel Corporation", "27.20.100.9749", false) + Adapter("(Standard display types)", "10.0.19041.1"), 21 };
         yield return new object[] { Adapter("(Standard display types)", "10.0.19041.1", false) + Adapter("Intel Corporation", "27.20.100.9778"), 22 };
+        // An active adapter that reports no driver version, or no vendor: neither rule fits.
+        yield return new object[] { Adapter("Intel Corporation", "").Replace("DriverVersion=\n", ""), 0 };
+        yield return new object[] { Adapter("", "27.20.100.9749").Replace("AdapterCompatibility=\n", ""), 0 };
     }
 
     [Theory]

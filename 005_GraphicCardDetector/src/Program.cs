@@ -32,8 +32,9 @@ namespace GraphicCardDetector
                 if (mo["CurrentBitsPerPixel"] != null && mo["CurrentHorizontalResolution"] != null)
                 {
                     found = true;
-                    DriverVersion = mo["DriverVersion"].ToString();
-                    AdapterCompatiblility = mo["AdapterCompatibility"].ToString();
+                    // A property the adapter does not report reads as empty, which matches no rule.
+                    DriverVersion = Convert.ToString(mo["DriverVersion"]);
+                    AdapterCompatiblility = Convert.ToString(mo["AdapterCompatibility"]);
 
                     if (DriverVersion.Equals("27.20.100.9749") || DriverVersion.Equals("27.20.100.9778"))
                     {
