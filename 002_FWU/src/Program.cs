@@ -23,9 +23,9 @@ namespace FWU
             {
                 foreach (string a in args)
                 {
-                    // Arguments are rejoined with single spaces and no quoting, so an argument
-                    // containing spaces reaches the tool split into several.
-                    args_str = args_str + " " + a;
+                    // Arguments are rejoined with single spaces; one containing spaces is quoted,
+                    // so that it reaches the tool whole.
+                    args_str = args_str + " " + (a.Contains(" ") ? "\"" + a + "\"" : a);
                 }
             }
 
@@ -42,9 +42,11 @@ namespace FWU
             // Verb only takes effect with UseShellExecute true, so here it has no effect.
             exe.StartInfo.Verb = "runas";
             exe.Start();
+            exe.BeginErrorReadLine();
 
             // Standard output is drained before waiting so a full pipe cannot block the tool and
-            // stall WaitForExit; standard error is redirected but never read.
+            // stall WaitForExit; standard error is read, and dropped, as it comes for the same
+            // reason.
             string cmd_OutTxt = exe.StandardOutput.ReadToEnd();
             exe.WaitForExit();
 
