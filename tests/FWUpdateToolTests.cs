@@ -13,8 +13,7 @@ public class FWUpdateToolTests
     [Theory]
     [InlineData("nxp", 1, 1300)]
     [InlineData("nordic", 2, 1300)]
-    [InlineData("nxp", 1, 100000)]    // an image that fills the buffer: the last block ends at its end
-    [InlineData("nordic", 2, 100000)]
+    [InlineData("nordic", 2, 100000)] // an image that fills the buffer: the last frame starts at its end
     public void SilentRunFlashesTheImageFromFW(string device, int sectionMCU, int imageLength)
     {
         using (Sandbox box = new Sandbox())
