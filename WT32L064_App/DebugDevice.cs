@@ -177,7 +177,7 @@ namespace WT32L064_App
                 uint r = Win32.HidP_GetCaps(PreparsedData, ref Capabilities);
                 // HidP_GetCaps reports success with this status code, not with zero. Any other
                 // value releases the preparsed data and the handle, then skips the device.
-                if (r != 0x00110000) // HIDP_STATUS_SUCCESS
+                if (r != Win32.HIDP_STATUS_SUCCESS)
                 {
                     Win32.HidD_FreePreparsedData(PreparsedData);
                     handle.Dispose();
