@@ -22,7 +22,7 @@ namespace GraphicCardDetector
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController");
 
             string DriverVersion = String.Empty;
-            string AdapterCompatiblility = String.Empty;
+            string AdapterCompatibility = String.Empty;
 
             foreach (ManagementObject mo in searcher.Get())
             {
@@ -34,11 +34,11 @@ namespace GraphicCardDetector
                     found = true;
                     // A property the adapter does not report reads as empty, which matches no rule.
                     DriverVersion = Convert.ToString(mo["DriverVersion"]);
-                    AdapterCompatiblility = Convert.ToString(mo["AdapterCompatibility"]);
+                    AdapterCompatibility = Convert.ToString(mo["AdapterCompatibility"]);
 
                     if (DriverVersion.Equals("27.20.100.9749") || DriverVersion.Equals("27.20.100.9778"))
                     {
-                        if (AdapterCompatiblility.Equals("Intel Corporation"))
+                        if (AdapterCompatibility.Equals("Intel Corporation"))
                         {
                             // Exit code 22 flags the two listed Intel driver versions; other Intel
                             // versions fall through to the generic check.
@@ -47,7 +47,7 @@ namespace GraphicCardDetector
                         }
                     }
 
-                    if (AdapterCompatiblility.Equals("(Standard display types)"))
+                    if (AdapterCompatibility.Equals("(Standard display types)"))
                     {
                         driverFlag = 21;
                         break;
