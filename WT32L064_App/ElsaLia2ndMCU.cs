@@ -22,7 +22,7 @@ namespace WT32L064_App
     public class ElsaLia2ndMCU : FWUpdateInterface
     {
         // INI file name
-        string languageFileName;
+        string iniFileName;
 
         [DllImport("kernel32")]
 
@@ -105,27 +105,27 @@ namespace WT32L064_App
         {
             int sectionMCU = 0;
 
-            languageFileName = "INI\\Default.ini";
-            languageFileName = Path.GetFullPath(languageFileName);
+            iniFileName = "INI\\Default.ini";
+            iniFileName = Path.GetFullPath(iniFileName);
 
-            string s1 = ReadValueFromIniFile("CIM", "deviceVID", "0x2000", languageFileName);
+            string deviceVIDStr = ReadValueFromIniFile("CIM", "deviceVID", "0x2000", iniFileName);
             // INI values may carry a "0x" prefix. It is stripped and the rest is parsed as hex,
             // for example "0x302A" gives 0x302A. A value that is not valid hex, or that is larger
             // than 0xFFFF, throws.
-            APP_VID = ushort.Parse(s1.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
+            APP_VID = ushort.Parse(deviceVIDStr.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
 
-            string s2 = ReadValueFromIniFile("CIM", "devicePID", "0x5000", languageFileName);
-            APP_PID = ushort.Parse(s2.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
+            string devicePIDStr = ReadValueFromIniFile("CIM", "devicePID", "0x5000", iniFileName);
+            APP_PID = ushort.Parse(devicePIDStr.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
 
-            string s3 = ReadValueFromIniFile("CIM", "BootloaderVID", "0x0000", languageFileName);
-            BOOTLOADER_VID = ushort.Parse(s3.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
+            string bootloaderVIDStr = ReadValueFromIniFile("CIM", "BootloaderVID", "0x0000", iniFileName);
+            BOOTLOADER_VID = ushort.Parse(bootloaderVIDStr.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
 
-            string s4 = ReadValueFromIniFile("CIM", "BootloaderPID", "0x0000", languageFileName);
-            BOOTLOADER_PID = ushort.Parse(s4.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
+            string bootloaderPIDStr = ReadValueFromIniFile("CIM", "BootloaderPID", "0x0000", iniFileName);
+            BOOTLOADER_PID = ushort.Parse(bootloaderPIDStr.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber);
 
-            string s5 = ReadValueFromIniFile("CIM", "sectionMCU", "1", languageFileName);
+            string sectionMCUStr = ReadValueFromIniFile("CIM", "sectionMCU", "1", iniFileName);
             // Parsed as decimal. A non-numeric value throws.
-            sectionMCU = ushort.Parse(s5);
+            sectionMCU = ushort.Parse(sectionMCUStr);
 
             return sectionMCU;
         }
@@ -137,9 +137,9 @@ namespace WT32L064_App
             // that length. A value that is missing or absent returns def. Values longer than the
             // buffer are truncated.
             int len = GetPrivateProfileString(section, key, def, buffer, buffer.Length, filePath);
-            string crtPath = System.Text.Encoding.UTF8.GetString(buffer, 0, len);
+            string value = System.Text.Encoding.UTF8.GetString(buffer, 0, len);
 
-            return crtPath;
+            return value;
         }
 
         // Log UI message

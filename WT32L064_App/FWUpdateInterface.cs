@@ -18,8 +18,8 @@ namespace WT32L064_App
         int GetVersion();
         int UpdateINIFile();
         /// <summary>
-        /// Runs the given step, using the int as a time limit and the string as a message.
+        /// Runs operation for at most timeout milliseconds; operationName names it in the log.
         /// </summary>
-        bool ExecuteWithTimeout(Func<bool> p, int v1, string v2);
+        bool ExecuteWithTimeout(Func<bool> operation, int timeout, string operationName);
     }
 }

@@ -13,7 +13,7 @@ namespace WT32L064_App
     public class MainForm : System.Windows.Forms.Form
     {
         public static int StepCount = 0;
-        public static FWUpdateInterface nxp;
+        public static FWUpdateInterface mcu;
         private System.Windows.Forms.Label lblStatus;
         private System.Windows.Forms.Button btnTestLed;
         private System.Windows.Forms.Button btnStart;
@@ -60,7 +60,7 @@ namespace WT32L064_App
             // from 0 to 100. It is rescaled to the bar's range, which is 0 to 8. For example, 50
             // becomes 50 / (100 / 8) = 4. BeginInvoke is used because the message can arrive while
             // the worker thread is busy, and the bar is written only when the step changes.
-            if (Program.AwccBrocastId != 0 && m.Msg == Program.AwccBrocastId)
+            if (Program.AwccBroadcastId != 0 && m.Msg == Program.AwccBroadcastId)
             {
                 int nVal = m.LParam.ToInt32();
                 pgbStatus.BeginInvoke(new Action(() =>
@@ -82,13 +82,13 @@ namespace WT32L064_App
         {
             FWUpdateInterface mcu =new NXPMCU();
 
-            int version = mcu.UpdateINIFile();
+            int sectionMCU = mcu.UpdateINIFile();
 
             // Check device status
             bool result = mcu.OpenAppDevice();
 
             // MCU differ, use Nordic
-            if (version == 2)
+            if (sectionMCU == 2)
             {
                 mcu = new NordicMCU();
                 mcu.UpdateINIFile();
@@ -112,26 +112,26 @@ namespace WT32L064_App
                 ushort mcuType = ushort.Parse(sMCUvalue);
                 if (mcuType == 1)
                 {
-                    nxp = MainForm.CheckMCU();
-                    if (nxp == null) return 3;
+                    mcu = MainForm.CheckMCU();
+                    if (mcu == null) return 3;
                     // Holds the code returned if the file check fails or the open/erase loop gives
                     // up. It stays 2 when the device never reopens and becomes 4 once an erase has
                     // failed after a successful open.
-                    int base100 = 2;
+                    int failCode = 2;
                     bool result = false;
 
-                    nxp.ReadFWFile();
+                    mcu.ReadFWFile();
                     Program.AwccProgress.SetTarget(13, 50);
-                    result = nxp.CheckFWFile();
+                    result = mcu.CheckFWFile();
                     Program.AwccProgress.SetTarget(25, 50);
-                    if (!result) return base100;
+                    if (!result) return failCode;
 
                     int timeOut = 30000;
                     // Each step runs under a 30 s ceiling, so a hung HID call ends the sequence
                     // with an error code instead of blocking the console forever.
-                    result = nxp.ExecuteWithTimeout(() => nxp.EnterBootloader(), timeOut, "EnterBootloader");
+                    result = mcu.ExecuteWithTimeout(() => mcu.EnterBootloader(), timeOut, "EnterBootloader");
                     
-                    if (!result) return base100;
+                    if (!result) return failCode;
                     Program.AwccProgress.SetTarget(38, 50);
 
                     int retry = 0;
@@ -143,13 +143,13 @@ namespace WT32L064_App
                     {
                         retry++;
                         Thread.Sleep(1000);
-                        result = nxp.ExecuteWithTimeout(() => nxp.OpenHidDevice(), timeOut, "OpenHidDevice");
+                        result = mcu.ExecuteWithTimeout(() => mcu.OpenHidDevice(), timeOut, "OpenHidDevice");
                         if (result)
                         {
                             Program.AwccProgress.SetTarget(50, 50);
-                            result = nxp.ExecuteWithTimeout(() => nxp.EraseFlash(), timeOut, "EraseFlash");
+                            result = mcu.ExecuteWithTimeout(() => mcu.EraseFlash(), timeOut, "EraseFlash");
                             if (!result)
-                                base100 = 4;
+                                failCode = 4;
                             else
                                 break;
                         }
@@ -159,18 +159,18 @@ namespace WT32L064_App
                         }
                     }
                     if (!result)
-                        return base100;
+                        return failCode;
 
                     Program.AwccProgress.SetTarget(63, 50);
-                    result = nxp.ExecuteWithTimeout(() => nxp.Programming(), timeOut, "Programming");
+                    result = mcu.ExecuteWithTimeout(() => mcu.Programming(), timeOut, "Programming");
                     if (!result) return 5;
 
                     Program.AwccProgress.SetTarget(75, 50);
-                    result = nxp.ExecuteWithTimeout(() => nxp.VerifyData(), timeOut, "VerifyData");
+                    result = mcu.ExecuteWithTimeout(() => mcu.VerifyData(), timeOut, "VerifyData");
                     if (!result) return 6;
 
                     Program.AwccProgress.SetTarget(88, 50);
-                    result = nxp.ExecuteWithTimeout(() => nxp.ExitISPMode(), timeOut, "ExitISPMode");
+                    result = mcu.ExecuteWithTimeout(() => mcu.ExitISPMode(), timeOut, "ExitISPMode");
                     if (!result) return 7;
 
                     // The final sleeps and Wait give the progress listener time to draw 100%
@@ -184,28 +184,28 @@ namespace WT32L064_App
                 }
                 else if (mcuType == 2)
                 {
-                    nxp = MainForm.CheckMCU();
-                    if (nxp == null) return 3;
+                    mcu = MainForm.CheckMCU();
+                    if (mcu == null) return 3;
 
-                    int base100 = 2;
+                    int failCode = 2;
                     bool result = false;
 
                     // In this branch, the return value of CheckFWFile gates the run, but the steps
                     // are not wrapped in ExecuteWithTimeout.
-                    nxp.ReadFWFile();
+                    mcu.ReadFWFile();
                     Program.AwccProgress.SetTarget(25, 50);
                     Program.AwccProgress.Wait(200);
 
-                    result = nxp.CheckFWFile();
+                    result = mcu.CheckFWFile();
                     Program.AwccProgress.SetTarget(38, 100);
                     Program.AwccProgress.Wait(200);
 
                     if (!result)
-                        return base100;
+                        return failCode;
 
                     // The erase goes over the app HID handle opened in CheckMCU. There is no
                     // separate bootloader handle in this sequence.
-                    result = nxp.EraseFlash();
+                    result = mcu.EraseFlash();
 
                     if (!result)
                         return 4;
@@ -216,7 +216,7 @@ namespace WT32L064_App
                     if (result)
                     {
                         Program.AwccProgress.SetTarget(65, 50);
-                        result = nxp.Programming();
+                        result = mcu.Programming();
                         if (!result) return 5;
                     }
                     if (result)
@@ -224,7 +224,7 @@ namespace WT32L064_App
                         Program.AwccProgress.SetTarget(65, 50);
                         // EnterBootloader is sent after programming in this sequence, and a
                         // failure here reports code 2.
-                        result = nxp.EnterBootloader();
+                        result = mcu.EnterBootloader();
                         if (!result) return 2;
                     }
                     if (result)
@@ -258,21 +258,21 @@ namespace WT32L064_App
         public bool SequenceForUI()
         {
             Program.AwccProgress.Reset(0);
-            nxp = MainForm.CheckMCU();
-            if (nxp == null) return false;
+            mcu = MainForm.CheckMCU();
+            if (mcu == null) return false;
 
             Thread.Sleep(100);
 
             // Each run creates a new MCU object in CheckMCU, so this handler is attached once to
             // that object.
-            nxp.StatusUpdate += new System.EventHandler(this.Wt32l064_StatusUpdate);
-            nxp.ReadFWFile();
+            mcu.StatusUpdate += new System.EventHandler(this.Wt32l064_StatusUpdate);
+            mcu.ReadFWFile();
             Program.AwccProgress.SetTarget(13, 50);
             Program.AwccProgress.Wait(200);
-            if (!nxp.CheckFWFile()) return false;
+            if (!mcu.CheckFWFile()) return false;
             Program.AwccProgress.SetTarget(25, 50);
             Program.AwccProgress.Wait(200);
-            nxp.EnterBootloader();
+            mcu.EnterBootloader();
             Program.AwccProgress.SetTarget(38, 100);
             Program.AwccProgress.Wait(200);
             int retry = 0;
@@ -281,12 +281,12 @@ namespace WT32L064_App
             {
                 retry++;
                 Thread.Sleep(1000);
-                result = nxp.OpenHidDevice();
+                result = mcu.OpenHidDevice();
                 if (result)
                 {
                     Program.AwccProgress.SetTarget(50, 50);
                     Program.AwccProgress.Wait(200);
-                    result = nxp.EraseFlash();
+                    result = mcu.EraseFlash();
                     if (result) break;
                 }
                 else
@@ -303,17 +303,17 @@ namespace WT32L064_App
             if (result)
             {
                 Program.AwccProgress.SetTarget(63, 50);
-                result = nxp.Programming();
+                result = mcu.Programming();
             }
             if (result)
             {
                 Program.AwccProgress.SetTarget(75, 50);
-                result = nxp.VerifyData();
+                result = mcu.VerifyData();
             }
             if (result)
             {
                 Program.AwccProgress.SetTarget(88, 50);
-                result = nxp.ExitISPMode();
+                result = mcu.ExitISPMode();
             }
             if (result)
             {
@@ -337,17 +337,17 @@ namespace WT32L064_App
         public bool SequenceForUINordic()
         {
             Program.AwccProgress.Reset(0);
-            nxp = MainForm.CheckMCU();
-            if (nxp == null) return false;
+            mcu = MainForm.CheckMCU();
+            if (mcu == null) return false;
 
             Thread.Sleep(100);
 
-            nxp.StatusUpdate += new System.EventHandler(this.Wt32l064_StatusUpdate);
-            nxp.ReadFWFile();
+            mcu.StatusUpdate += new System.EventHandler(this.Wt32l064_StatusUpdate);
+            mcu.ReadFWFile();
             Program.AwccProgress.SetTarget(25, 50);
             Program.AwccProgress.Wait(200);
 
-            if (!nxp.CheckFWFile()) return false;
+            if (!mcu.CheckFWFile()) return false;
             Program.AwccProgress.SetTarget(38, 100);
             Program.AwccProgress.Wait(200);
 
@@ -355,17 +355,17 @@ namespace WT32L064_App
             bool result = false;
 
 
-            result = nxp.EraseFlash();
+            result = mcu.EraseFlash();
             Thread.Sleep(2000);
             if (result)
             {
                 Program.AwccProgress.SetTarget(65, 50);
-                result = nxp.Programming();
+                result = mcu.Programming();
             }
             if (result)
             {
                 Program.AwccProgress.SetTarget(65, 50);
-                result = nxp.EnterBootloader();
+                result = mcu.EnterBootloader();
             }
             if (result)
             {
@@ -463,8 +463,8 @@ namespace WT32L064_App
         {
             const int MAX_ENTRY = 4096;  // Enough for [appSettings] section ???
             byte[] buffer = new byte[MAX_ENTRY];    // Or whatever you like
-            var l = GetPrivateProfileString(section, key, def, buffer, MAX_ENTRY, filePath);
-            var value = System.Text.Encoding.UTF8.GetString(buffer, 0, l);
+            var length = GetPrivateProfileString(section, key, def, buffer, MAX_ENTRY, filePath);
+            var value = System.Text.Encoding.UTF8.GetString(buffer, 0, length);
             return value;
         }
 
@@ -622,7 +622,7 @@ namespace WT32L064_App
         }
 
 
-        private void t()
+        private void TestDebugDevice()
         {
             for(int i = 0; i < 1000; i++)
             {

@@ -496,9 +496,9 @@ namespace WT32L064_App
                     // The remainder's size is written low byte first in [3] and high byte second
                     // in [4]. Full blocks instead write 0x00, 0x02, which reads as 512 only if [3]
                     // is the high byte. Example: 276 gives [3]=0x14, [4]=0x01.
-                    int temp3 = fileDataLength % 512;
-                    outputReport[3] = (byte)(temp3 % 256);
-                    outputReport[4] = (byte)(temp3 / 256);
+                    int remainder = fileDataLength % 512;
+                    outputReport[3] = (byte)(remainder % 256);
+                    outputReport[4] = (byte)(remainder / 256);
                 }
 
                 // Every block copies a full 512 bytes, so the last, partial block carries the

@@ -67,33 +67,33 @@ namespace WT32L064_App
         // Check ini file for different MCU
         public int UpdateINIFile()
         {
-            int version = 0;
+            int sectionMCU = 0;
 
             defaultFileName = "INI\\Default.ini";
 
             // Convert to absolute path
             defaultFileName = Path.GetFullPath(defaultFileName);
 
-            string serialNumberResult = ReadValueFromIniFile("CIM", "deviceVID", "0x2000", defaultFileName);
+            string iniValue = ReadValueFromIniFile("CIM", "deviceVID", "0x2000", defaultFileName);
             // The "0x" prefix is optional because it is stripped before the hex parse. A non-hex
             // value throws FormatException, and a value over 0xFFFF throws OverflowException.
-            APP_VID = ushort.Parse(serialNumberResult.Replace("0x", ""), NumberStyles.HexNumber);
+            APP_VID = ushort.Parse(iniValue.Replace("0x", ""), NumberStyles.HexNumber);
 
-            serialNumberResult = ReadValueFromIniFile("CIM", "devicePID", "0x5000", defaultFileName);
-            APP_PID = ushort.Parse(serialNumberResult.Replace("0x", ""), NumberStyles.HexNumber);
+            iniValue = ReadValueFromIniFile("CIM", "devicePID", "0x5000", defaultFileName);
+            APP_PID = ushort.Parse(iniValue.Replace("0x", ""), NumberStyles.HexNumber);
 
-            serialNumberResult = ReadValueFromIniFile("CIM", "BootloaderVID", "0x0000", defaultFileName);
-            BOOTLOADER_VID = ushort.Parse(serialNumberResult.Replace("0x", ""), NumberStyles.HexNumber);
+            iniValue = ReadValueFromIniFile("CIM", "BootloaderVID", "0x0000", defaultFileName);
+            BOOTLOADER_VID = ushort.Parse(iniValue.Replace("0x", ""), NumberStyles.HexNumber);
 
-            serialNumberResult = ReadValueFromIniFile("CIM", "BootloaderPID", "0x0000", defaultFileName);
-            BOOTLOADER_PID = ushort.Parse(serialNumberResult.Replace("0x", ""), NumberStyles.HexNumber);
+            iniValue = ReadValueFromIniFile("CIM", "BootloaderPID", "0x0000", defaultFileName);
+            BOOTLOADER_PID = ushort.Parse(iniValue.Replace("0x", ""), NumberStyles.HexNumber);
 
             // For check MCU type
-            serialNumberResult = ReadValueFromIniFile("CIM", "sectionMCU", "1", defaultFileName);
+            iniValue = ReadValueFromIniFile("CIM", "sectionMCU", "1", defaultFileName);
             // Returns sectionMCU so that CheckMCU can choose the MCU class.
-            version = ushort.Parse(serialNumberResult);
+            sectionMCU = ushort.Parse(iniValue);
 
-            return version;
+            return sectionMCU;
         }
 
         private void LogMessage(string msg)
@@ -147,7 +147,7 @@ namespace WT32L064_App
         public bool OpenAppDevice()
         {
             bool retFlag = false;
-            short outputReportLength = 0;
+            short hidVersion = 0;
 
             // A device opened by an earlier call is closed before it is looked for again.
             appHandle.Dispose();
@@ -156,7 +156,7 @@ namespace WT32L064_App
 
             // Opens the app device by the VID/PID from the INI file, expecting 0x41 (65) byte
             // reports.
-            retFlag = RawInputLibrary.Win32.OpenHidDevice(APP_VID, APP_PID, 0xFFFF, 0x1, 0x41, 0x41, 0, ref outputReportLength, ref appHandle, ref appCaps);
+            retFlag = RawInputLibrary.Win32.OpenHidDevice(APP_VID, APP_PID, 0xFFFF, 0x1, 0x41, 0x41, 0, ref hidVersion, ref appHandle, ref appCaps);
             if (!retFlag) return retFlag;
 
             byte[] cmd = new byte[65];
@@ -283,7 +283,7 @@ namespace WT32L064_App
         public bool EnterBootloader()
         {
             bool result = false;
-            int delay = 5000;
+            int timeout = 5000;
 
             // The result is what ExecuteWithTimeout gives, so a late write to result from a task
             // that timed out cannot change it.
@@ -328,7 +328,7 @@ namespace WT32L064_App
                 if (rsp[5] != 0xEC && rsp[6] != 0xAC) result = false;
 
                 return result;
-            }, delay, "EnterBootloader");
+            }, timeout, "EnterBootloader");
         }
 
 
@@ -570,8 +570,8 @@ namespace WT32L064_App
         {
             const int MAX_ENTRY = 4096;  // Enough for [appSettings] section ???
             byte[] buffer = new byte[MAX_ENTRY];
-            var l = GetPrivateProfileString(section, key, def, buffer, MAX_ENTRY, filePath);
-            var value = System.Text.Encoding.UTF8.GetString(buffer, 0, l);
+            var length = GetPrivateProfileString(section, key, def, buffer, MAX_ENTRY, filePath);
+            var value = System.Text.Encoding.UTF8.GetString(buffer, 0, length);
             return value;
         }
     }

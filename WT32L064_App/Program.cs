@@ -59,7 +59,7 @@ namespace WT32L064_App
         public const int VERIFY_FAIL = 6;
         public const int EXIT_BLD_FAIL = 7;
 
-        internal static uint AwccBrocastId = 0;
+        internal static uint AwccBroadcastId = 0;
         internal static ProgressHelper AwccProgress = new ProgressHelper();
 
         /// <summary>
@@ -79,10 +79,10 @@ namespace WT32L064_App
                 }
             }
 
-            AwccBrocastId = Win32.RegisterWindowMessage("AW320M_BROADCAST");
+            AwccBroadcastId = Win32.RegisterWindowMessage("AW320M_BROADCAST");
             // Each progress value is posted as the LPARAM of the registered broadcast message, so
             // listeners must register the same message string.
-            AwccProgress.ValueUpdated += (object _, int obj) => Win32.PostMessage(Win32.HWND_BROADCAST, AwccBrocastId, IntPtr.Zero, (IntPtr)obj);
+            AwccProgress.ValueUpdated += (object _, int obj) => Win32.PostMessage(Win32.HWND_BROADCAST, AwccBroadcastId, IntPtr.Zero, (IntPtr)obj);
 
             // A plain split on spaces, so "-s" has to stand as its own token. The executable path
             // counts as a token as well.
