@@ -52,11 +52,11 @@ namespace FWU
 
             if (args_str.ToLower().Contains("/showver") && File.Exists(ShowverSTR))
             {
-                StreamReader sr = new StreamReader(@ShowverSTR, System.Text.Encoding.Default);
+                StreamReader sr = new StreamReader(ShowverSTR, System.Text.Encoding.Default);
                 string ss;
                 while ((ss = sr.ReadLine()) != null)
                 {
-                    Console.WriteLine(ss.ToString());
+                    Console.WriteLine(ss);
                 }
             }
 
