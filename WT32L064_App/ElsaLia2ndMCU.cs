@@ -271,7 +271,6 @@ namespace WT32L064_App
             // Clear old content
             Array.Clear(fileData, 0, (int)FILE_LENGTH);
 
-            string[] res = Program.GetEmbeddedResourceNames(null);
             // n becomes fileDataLength. Later steps rely on it being at most FILE_LENGTH.
             int n = Program.GetEmbeddedResource(EMBEDDED_RESOURCE_FW_FILE, ref fileData, null);
 
@@ -496,7 +495,7 @@ namespace WT32L064_App
                 return -1;
             }
 
-            return (int)hidVer;
+            return hidVer;
         }
     }
 

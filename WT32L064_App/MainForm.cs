@@ -47,8 +47,6 @@ namespace WT32L064_App
 
             button2.Click += new System.EventHandler((sender, e) =>
             {
-                byte[] buffer = new byte[512];
-                int olbusy = 0;
             });
         }
 

@@ -60,7 +60,7 @@ namespace WT32L064_App
 
             string sectionMCUStr = ReadValueFromIniFile("CIM", "sectionMCU", "1", defaultFileName);
             // Convert.ToUInt16 throws on a value that is not numeric, negative, or above 65535.
-            mappingSection = System.Convert.ToUInt16(@sectionMCUStr);
+            mappingSection = System.Convert.ToUInt16(sectionMCUStr);
             return mappingSection;
         }
 
@@ -204,7 +204,6 @@ namespace WT32L064_App
         public int ReadFWFile()
         {
             Array.Clear(fileData, 0, (int)FILE_LENGTH);
-            var names = Program.GetEmbeddedResourceNames();
             var length = Program.GetEmbeddedResource(RESOURCE_NAME, ref fileData);
             // A missing FW folder counts as an empty one, so the embedded image is used.
             string fwFolder = Program.WorkingPath + "FW\\";
@@ -240,7 +239,6 @@ namespace WT32L064_App
                         sizeToRead -= n;
                     }
                 }
-                var crc32 = new CRC32();
                 byte[] data = fileData.Take(length).ToArray();
                 // The CRC covers the bytes kept, and EnterBootloader sends it to the device
                 // together with their length.
@@ -582,13 +580,10 @@ namespace WT32L064_App
         /// <returns></returns>
         public Boolean EraseFlash()
         {
-            Boolean returnValue = false;
-            
-
             if (!CheckBldDevice()) return false;
 
             var timeout = 3000;
-            returnValue = ExecuteWithTimeout(() =>
+            return ExecuteWithTimeout(() =>
             {
                 Byte[] outputReport;
                 outputReport = new Byte[517];
@@ -617,9 +612,6 @@ namespace WT32L064_App
 
                 return result;
             }, timeout, "EraseFlash");
-
-            return returnValue;
-
         }
         /// <summary>
         /// Start to read Information from the device
@@ -789,10 +781,8 @@ namespace WT32L064_App
         /// <returns></returns>
         public Boolean ExitISPMode()
         {
-            Boolean returnValue = false;
-
             int timeout = 5000;
-            returnValue = ExecuteWithTimeout(() =>
+            return ExecuteWithTimeout(() =>
             {
                 Boolean returnStatus = GetState();
                 // A failed state query is logged as "completed", and then no reset is sent.
@@ -802,7 +792,6 @@ namespace WT32L064_App
                 return returnStatus;
 
             }, timeout, "ExitISPMode");
-            return returnValue;
         }
 
         public int GetVersion()

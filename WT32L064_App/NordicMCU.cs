@@ -106,9 +106,7 @@ namespace WT32L064_App
         }
         private bool CheckBldDevice()
         {
-            bool retFlag = true;
-
-            return retFlag;
+            return true;
         }
 
         /// <summary>
@@ -193,7 +191,6 @@ namespace WT32L064_App
         public int ReadFWFile()
         {
             Array.Clear(fileData, 0, (int)FILE_LENGTH);
-            var list = Program.GetEmbeddedResourceNames();
             int readLen = 0;
 
             readLen = Program.GetEmbeddedResource(RESOURCE_NAME, ref fileData);
@@ -233,9 +230,6 @@ namespace WT32L064_App
                     left -= bytesRead;
                 }
             }
-
-            // calculate fileData CRC
-            CRC32 crc32 = new CRC32();
 
             // The bytes read, which are the ones Programming sends
             byte[] bytes = fileData.Take(readLen).ToArray();
@@ -297,9 +291,6 @@ namespace WT32L064_App
                     return false;
                 }
 
-                byte[] fileLengthResult = BitConverter.GetBytes(fileDataLength);
-                byte[] fileCRC32Result = BitConverter.GetBytes(fileDataCRC);
-
                 result = false;
 
                 byte[] cmd = new byte[65];
@@ -334,35 +325,27 @@ namespace WT32L064_App
 
         public bool OpenHidDevice()
         {
-            bool retFlag = false;
-            return retFlag;
+            return false;
         }
 
         private bool GetBLDState()
         {
-            bool retFlag = false;
-            return retFlag;
+            return false;
         }
 
         private bool GetState()
         {
-            bool retFlag = false;
-
-            return retFlag;
+            return false;
         }
 
         private bool APResetAndGetBLDState()
         {
-            bool retFlag = false;
-
-            return retFlag;
+            return false;
         }
 
         private bool BLDReset()
         {
-            bool retFlag = false;
-
-            return retFlag;
+            return false;
         }
 
         /// <summary>
@@ -538,27 +521,22 @@ namespace WT32L064_App
 
         public bool VerifyData()
         {
-            bool retFlag = true;
-            return retFlag;
+            return true;
         }
 
         public bool CheckCRC()
         {
-            bool retFlag = false;
-
-            return retFlag;
+            return false;
         }
 
         public bool CheckBuffer()
         {
-            bool retFlag = false;
-            return retFlag;
+            return false;
         }
 
         public bool ExitISPMode()
         {
-            bool retFlag = true;
-            return retFlag;
+            return true;
         }
 
         public int GetVersion()
@@ -596,7 +574,7 @@ namespace WT32L064_App
                 {
                     if ((temp & 1) == 1)
                     {
-                        temp = (uint)((temp >> 1) ^ poly);
+                        temp = (temp >> 1) ^ poly;
                     }
                     else
                     {
@@ -620,7 +598,7 @@ namespace WT32L064_App
                 byte index = (byte)(((crc) & 0xff) ^ buffer[i]);
                 // The lookup result is XORed with the rest of the checksum 
                 // after that checksum has been shifted right by 8 bits.
-                crc = (uint)((crc >> 8) ^ table[index]);
+                crc = (crc >> 8) ^ table[index];
             }
             return ~crc;
         }
