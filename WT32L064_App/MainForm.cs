@@ -111,11 +111,11 @@ namespace WT32L064_App
                 if (mcuType == 1)
                 {
                     mcu = MainForm.CheckMCU();
-                    if (mcu == null) return 3;
+                    if (mcu == null) return Program.OPEN_FILE_FAIL;
                     // Holds the code returned if the file check fails or the open/erase loop gives
-                    // up. It stays 2 when the device never reopens and becomes 4 once an erase has
-                    // failed after a successful open.
-                    int failCode = 2;
+                    // up. It stays TIMEOUT when the device never reopens and becomes ERASING_FAIL once
+                    // an erase has failed after a successful open.
+                    int failCode = Program.TIMEOUT;
                     bool result = false;
 
                     mcu.ReadFWFile();
@@ -147,7 +147,7 @@ namespace WT32L064_App
                             Program.AwccProgress.SetTarget(50, 50);
                             result = mcu.ExecuteWithTimeout(() => mcu.EraseFlash(), timeOut, "EraseFlash");
                             if (!result)
-                                failCode = 4;
+                                failCode = Program.ERASING_FAIL;
                             else
                                 break;
                         }
@@ -161,15 +161,15 @@ namespace WT32L064_App
 
                     Program.AwccProgress.SetTarget(63, 50);
                     result = mcu.ExecuteWithTimeout(() => mcu.Programming(), timeOut, "Programming");
-                    if (!result) return 5;
+                    if (!result) return Program.WRITTING_FAIL;
 
                     Program.AwccProgress.SetTarget(75, 50);
                     result = mcu.ExecuteWithTimeout(() => mcu.VerifyData(), timeOut, "VerifyData");
-                    if (!result) return 6;
+                    if (!result) return Program.VERIFY_FAIL;
 
                     Program.AwccProgress.SetTarget(88, 50);
                     result = mcu.ExecuteWithTimeout(() => mcu.ExitISPMode(), timeOut, "ExitISPMode");
-                    if (!result) return 7;
+                    if (!result) return Program.EXIT_BLD_FAIL;
 
                     // The final sleeps and Wait give the progress listener time to draw 100%
                     // before the process exits.
@@ -183,9 +183,9 @@ namespace WT32L064_App
                 else if (mcuType == 2)
                 {
                     mcu = MainForm.CheckMCU();
-                    if (mcu == null) return 3;
+                    if (mcu == null) return Program.OPEN_FILE_FAIL;
 
-                    int failCode = 2;
+                    int failCode = Program.TIMEOUT;
                     bool result = false;
 
                     // In this branch, the return value of CheckFWFile gates the run, but the steps
@@ -206,7 +206,7 @@ namespace WT32L064_App
                     result = mcu.EraseFlash();
 
                     if (!result)
-                        return 4;
+                        return Program.ERASING_FAIL;
 
                     // Gives the device 2 s after erasing before the first programming frame is
                     // sent.
@@ -215,7 +215,7 @@ namespace WT32L064_App
                     {
                         Program.AwccProgress.SetTarget(65, 50);
                         result = mcu.Programming();
-                        if (!result) return 5;
+                        if (!result) return Program.WRITTING_FAIL;
                     }
                     if (result)
                     {
@@ -223,7 +223,7 @@ namespace WT32L064_App
                         // EnterBootloader is sent after programming in this sequence, and a
                         // failure here reports code 2.
                         result = mcu.EnterBootloader();
-                        if (!result) return 2;
+                        if (!result) return Program.TIMEOUT;
                     }
                     if (result)
                     {
@@ -237,13 +237,13 @@ namespace WT32L064_App
                     Program.AwccProgress.Wait(200);
                     Thread.Sleep(300);
                 }
-                return 0;
+                return Program.SUCCEED;
 
             }
             catch (Exception ex)
             {
                 Console.WriteLine("An unexpected error occurred: " + ex.Message);
-                return 1;
+                return Program.PARAMETER_ERROR;
             }
         }
 
