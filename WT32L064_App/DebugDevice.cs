@@ -174,10 +174,10 @@ namespace WT32L064_App
 
                 HIDP_CAPS Capabilities = new HIDP_CAPS();
 
-                uint r = Win32.HidP_GetCaps(PreparsedData, ref Capabilities);
+                uint status = Win32.HidP_GetCaps(PreparsedData, ref Capabilities);
                 // HidP_GetCaps reports success with this status code, not with zero. Any other
                 // value releases the preparsed data and the handle, then skips the device.
-                if (r != Win32.HIDP_STATUS_SUCCESS)
+                if (status != Win32.HIDP_STATUS_SUCCESS)
                 {
                     Win32.HidD_FreePreparsedData(PreparsedData);
                     handle.Dispose();

@@ -625,13 +625,13 @@ namespace WT32L064_App
             for(int i = 0; i < 1000; i++)
             {
                 string s = string.Empty;
-                DebugDevice bldDevice = new DebugDevice();
-                bldDevice.OpenHidDevice();
+                DebugDevice debugDevice = new DebugDevice();
+                debugDevice.OpenHidDevice();
 
-                bool retOut = bldDevice.WriteOutput();
+                bool retOut = debugDevice.WriteOutput();
                 byte[] bufReport = new byte[129] ;
-                bool retFea = bldDevice.ReadInput();
-                s = string.Format("{0} {1} {2} ", i, retOut, retFea) + string.Join<byte>(" ", bufReport);
+                bool retIn = debugDevice.ReadInput();
+                s = string.Format("{0} {1} {2} ", i, retOut, retIn) + string.Join<byte>(" ", bufReport);
                 lblStatus.BeginInvoke(new Action<object>((obj) =>
                 {
                     lblStatus.Text = (string)obj;
