@@ -47,7 +47,7 @@ namespace FWU
             // Standard output is drained before waiting so a full pipe cannot block the tool and
             // stall WaitForExit; standard error is read, and dropped, as it comes for the same
             // reason.
-            string cmd_OutTxt = exe.StandardOutput.ReadToEnd();
+            exe.StandardOutput.ReadToEnd();
             exe.WaitForExit();
 
             if (args_str.ToLower().Contains("/showver") && File.Exists(ShowverSTR))
