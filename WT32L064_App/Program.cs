@@ -91,8 +91,7 @@ namespace WT32L064_App
             {
                 // Console mode returns the sequence's result code, and the GUI path always exits
                 // with SUCCEED.
-                var result = MainForm.SequenceForConsole();
-                Environment.ExitCode = result;
+                Environment.ExitCode = MainForm.SequenceForConsole();
                 return;
             }
             else
